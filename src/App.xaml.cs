@@ -1,5 +1,4 @@
 using TixView.Services;
-using WinRT;
 
 namespace TixView
 {

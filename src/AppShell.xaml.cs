@@ -82,6 +82,15 @@ namespace TixView
             }
         }
 
+        // Vuelve a crear las entradas de las cuentas tras guardar o eliminar una configuración
+        public void ActualizarSeccionConfiguraciones()
+        {
+            foreach (var item in Items.Where(i => i is not FlyoutItem).ToList())
+                Items.Remove(item);
+
+            AgregarSeccionConfiguraciones(2);
+        }
+
         private async void OnLogoutButtonClicked(object sender, EventArgs e)
         {
             // En Shell, no existe logout por defecto. Aquí puedes:

@@ -91,7 +91,7 @@ namespace TixView.Views
                     else if (savedFilter == "Fecha personalizada")
                     {
                         this.CustomDatePicker.IsVisible = true;
-                        _fechaFiltroActual = this.CustomDatePicker.Date;
+                        _fechaFiltroActual = this.CustomDatePicker.Date ?? DateTime.MinValue;
                     }
                         
                 }
@@ -297,7 +297,7 @@ namespace TixView.Views
                 CustomDatePicker.IsVisible = true;
                 // The custom date starts from whatever the DatePicker currently holds. On first
                 // use that is the moment the page was created.
-                _fechaFiltroActual = CustomDatePicker.Date;
+                _fechaFiltroActual = CustomDatePicker.Date ?? DateTime.MinValue;
             }
             // The chosen label text itself is stored, and OnAppearing compares it against the same
             // literals. Renaming a Picker item therefore also means changing both sets of
@@ -310,7 +310,7 @@ namespace TixView.Views
         private void OnCustomDateSelected(object sender, DateChangedEventArgs e)
         {
             // Guardar la fecha personalizada seleccionada
-            _fechaFiltroActual = e.NewDate;
+            _fechaFiltroActual = e.NewDate ?? DateTime.MinValue;
 
             // Aplicar el filtro con la nueva fecha
             AplicarFiltroActual();

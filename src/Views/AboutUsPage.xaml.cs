@@ -1,0 +1,10 @@
+namespace TixView.Views
+{
+    public partial class AboutUsPage : ContentPage
+    {
+        public AboutUsPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace TixView.Views
+{
+    public partial class SecurityPage : ContentPage
+    {
+        public SecurityPage()
+        {
+            InitializeComponent();
+        }
+    }
+}
