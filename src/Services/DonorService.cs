@@ -5,7 +5,8 @@ namespace TixView.Services
     public class DonorService
     {
         private readonly HttpClient _httpClient;
-        private const string ApiBaseUrl = "https://donor-api.example/ApiDb";
+        // TIXVIEW_DONOR_API apunta la API a otra dirección (la del stand-in en stubs/DonorApi)
+        private static string ApiBaseUrl => Environment.GetEnvironmentVariable("TIXVIEW_DONOR_API") ?? "https://donor-api.example/ApiDb";
 
         public DonorService()
         {

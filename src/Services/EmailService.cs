@@ -19,6 +19,8 @@ namespace TixView.Services
         // -----------------------------
         private static ImapClient? _imapClient;
         private static Pop3Client? _pop3Client;
+        // La cuenta (sus datos serializados) para la que están abiertos los clientes
+        private static string? _cuentaActual;
 
         // Caches
         private static readonly ConcurrentDictionary<MailKit.UniqueId, IMessageSummary> _cacheSummariesIMAP
@@ -185,6 +187,14 @@ namespace TixView.Services
             var emails = new List<TicketFacturaInfo>();
             try
             {
+                // Los clientes y las caches son de una sola cuenta: otra cuenta los cierra antes
+                var cuenta = System.Text.Json.JsonSerializer.Serialize(config);
+                if (cuenta != _cuentaActual)
+                {
+                    await CerrarConexionesAsync();
+                    _cuentaActual = cuenta;
+                }
+
                 // -----------------------
                 // POP3
                 // -----------------------

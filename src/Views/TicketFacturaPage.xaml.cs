@@ -52,8 +52,8 @@ namespace TixView.Views
             {
                 RestauraVista();
                 // A different account from the one this page last used means the cached pages
-                // belong to another mailbox. Clearing them keeps results from two accounts from
-                // mixing.
+                // belong to another mailbox. EmailService also closes the other account's
+                // connection before it serves this one.
                 if (_configSeleccionada.Name != AppStateService.EmailSettings.Name)
                     TixView.Services.EmailService.ResetCache();
                 _configSeleccionada = AppStateService.EmailSettings;
@@ -146,7 +146,7 @@ namespace TixView.Views
                     AplicarFiltroActual();
                 }
                     
-                ActualizarBotonesNavegacion(correos.Count);
+                ActualizarBotonesNavegacion(correosPaginados.Count);
             }
             catch (Exception ex)
             {
@@ -169,10 +169,9 @@ namespace TixView.Views
         private void ActualizarBotonesNavegacion(int totalCorreosCargados)
         {
             btnAnterior.IsEnabled = _currentPage > 0;
-            // Next stays enabled only when the count equals PAGE_SIZE. The count passed in is
-            // taken after the sender and subject filters, so a full server page that loses even
-            // one mail to them counts as the last page. For example, 10 fetched minus 2 filtered
-            // out gives 8, and Next is disabled.
+            // Next stays enabled only when the count equals PAGE_SIZE. The count passed in is the
+            // page the server gave, before the page's own filters, so a full server page whose
+            // mails were all filtered out still leads to the next one.
             btnSiguiente.IsEnabled = totalCorreosCargados == PAGE_SIZE;
 
             // Si hay menos que el tamaño de página, asumimos que es la última página

@@ -38,7 +38,8 @@ public sealed class Host
         return host;
     }
 
-    private void Launch(string dataDir)
+    /// <summary>What the platform gives before the app starts: the dispatcher and Essentials, with their data under dataDir.</summary>
+    public static void UsePlatform(string dataDir)
     {
         DispatcherProvider.SetCurrent(Ui);
         var appData = Directory.CreateDirectory(Path.Combine(dataDir, "data")).FullName;
@@ -46,7 +47,11 @@ public sealed class Host
         SetEssential(typeof(Preferences), "SetDefault", new FilePreferences(Path.Combine(dataDir, "preferences.json")));
         SetEssential(typeof(FileSystem), "SetCurrent", new FolderFileSystem(appData, cache));
         SetEssential(typeof(DeviceInfo), "SetCurrent", new DesktopDeviceInfo());
+    }
 
+    private void Launch(string dataDir)
+    {
+        UsePlatform(dataDir);
         var mauiApp = MauiProgram.CreateMauiApp();
         var context = new MauiContext(new HostServices(mauiApp.Services, ShowAlert));
         var app = mauiApp.Services.GetRequiredService<IApplication>();
