@@ -288,7 +288,8 @@ namespace TixView.Services
                         );
 
 
-                        foreach (var summary in summaries)
+                        // FETCH answers in UID order: newest first, as the UIDs were asked for
+                        foreach (var summary in summaries.OrderByDescending(s => s.UniqueId))
                         {
                             _cacheSummariesIMAP[summary.UniqueId] = summary;
                             var pdf = summary.BodyParts.OfType<BodyPartBasic>()

@@ -18,6 +18,7 @@ public sealed class Host
     private readonly TextWriter _output;
     private readonly List<object> _controls = new();
     private Page? _shown;
+    private bool _loading;
     private AlertArguments? _pendingAlert;
     private TaskCompletionSource<bool>? _pendingAnswer;
 
@@ -113,11 +114,17 @@ public sealed class Host
         Settle();
     }
 
-    /// <summary>Waits until the UI thread has had nothing to do for a while.</summary>
+    /// <summary>Waits until the UI thread has had nothing to do for a while and no activity indicator runs on the screen.</summary>
     public void Settle(int quietMs = 600)
     {
-        do Thread.Sleep(50);
-        while (Ui.Busy || Environment.TickCount64 - Ui.LastWork < quietMs);
+        var end = Environment.TickCount64 + 30_000;
+        do
+        {
+            do Thread.Sleep(50);
+            while (Ui.Busy || Environment.TickCount64 - Ui.LastWork < quietMs);
+            Screen();
+        }
+        while (_loading && Environment.TickCount64 < end);
     }
 
     /// <summary>Runs a line: tap N, type N TEXT, pick N ITEM, toggle N or date N YYYY-MM-DD; returns the new screen.</summary>
@@ -153,6 +160,7 @@ public sealed class Host
     public string Screen() => Ui.Run(() =>
     {
         _controls.Clear();
+        _loading = false;
         var screen = new StringBuilder("== Menú ==\n");
         var shell = (IShellController)Shell;
         foreach (var entry in shell.GenerateFlyoutGrouping().SelectMany(group => group))
@@ -193,6 +201,9 @@ public sealed class Host
                 break;
             case Button or Entry or Picker or Switch or DatePicker:
                 Add(screen, node);
+                break;
+            case ActivityIndicator indicator:
+                _loading |= indicator.IsRunning;
                 break;
             case WebView web:
                 screen.Append($"[visor] {Show(web.Source)}\n");

@@ -40,6 +40,15 @@ public static class TestApp
 
     public static string Type(this Host host, string field, string text) => host.Do($"type {host.Find(field)} {text}");
 
+    /// <summary>The screen once it shows the text (a load that no activity indicator tells of), or after 15 s.</summary>
+    public static string WaitFor(this Host host, string text)
+    {
+        var end = Environment.TickCount64 + 15_000;
+        while (!host.Screen().Contains(text) && Environment.TickCount64 < end)
+            host.Settle();
+        return host.Screen();
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

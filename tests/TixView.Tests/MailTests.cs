@@ -1,0 +1,175 @@
+namespace TixView.Tests;
+
+public class MailTests(MailServer mail) : IClassFixture<MailServer>
+{
+    private static bool Before(string screen, string first, string second)
+        => screen.IndexOf(first) >= 0 && screen.IndexOf(first) < screen.IndexOf(second);
+
+    [Fact]
+    public void ImapListsPdfMailsNewestFirstWithTheAccountsFilters()
+    {
+        var ana = mail.Account("Ana");
+        ana.FromFilter = "tienda";
+        ana.SubjectFilter = "Factura";
+        mail.Append(ana,
+            MailServer.Mail("Factura enero"),
+            MailServer.Mail("Factura febrero", from: "otra@correo.es"),
+            MailServer.Mail("Ticket marzo"),
+            MailServer.Mail("Factura abril", pdf: false),
+            MailServer.Mail("Factura mayo"));
+
+        var screen = TestApp.OpenTickets(ana).Screen();
+
+        Assert.True(Before(screen, "Factura mayo", "Factura enero"), screen);
+        Assert.Contains("Adjunto: Factura mayo.pdf", screen);
+        foreach (var left in new[] { "Factura febrero", "Ticket marzo", "Factura abril" })
+            Assert.DoesNotContain(left, screen);
+    }
+
+    [Fact]
+    public void NextFollowsThePageTheServerGave()
+    {
+        var ana = mail.Account("Ana");
+        mail.Append(ana, Enumerable.Range(1, 11).Select(n => MailServer.Mail($"Factura {n:00}"))
+            .Append(MailServer.Mail("Aviso sin adjunto", pdf: false)).ToArray());
+        var host = TestApp.OpenTickets(ana);
+
+        var screen = host.Screen();
+        Assert.Contains("Factura 03", screen);
+        Assert.DoesNotContain("Factura 02", screen);
+        Assert.Contains("botón: Siguiente ▶", screen);
+
+        screen = host.Tap("Siguiente");
+        Assert.Contains("Factura 01", screen);
+        Assert.DoesNotContain("Factura 03", screen);
+        Assert.Contains("botón (desactivado): Siguiente ▶", screen);
+
+        Assert.Contains("Factura 11", host.Tap("Anterior"));
+    }
+
+    [Fact]
+    public void DateFilterChoicesApplyAndTheChoiceOutlivesARestart()
+    {
+        var ana = mail.Account("Ana");
+        mail.Append(ana,
+            MailServer.Mail("Factura vieja", date: DateTimeOffset.Now.AddYears(-2)),
+            MailServer.Mail("Factura semestral", date: DateTimeOffset.Now.AddMonths(-6)),
+            MailServer.Mail("Factura reciente", date: DateTimeOffset.Now.AddDays(-3)));
+        var host = TestApp.OpenTickets(ana);
+        string Pick(string choice) => host.Do($"pick {host.Find("lista: ")} {choice}");
+
+        var screen = Pick("Último año");
+        Assert.DoesNotContain("Factura vieja", screen);
+        Assert.Contains("Factura semestral", screen);
+        screen = Pick("Último mes");
+        Assert.DoesNotContain("Factura semestral", screen);
+        Assert.Contains("Factura reciente", screen);
+        Assert.Contains("Factura vieja", Pick("Sin filtro por fecha"));
+
+        screen = Pick("Fecha personalizada");
+        Assert.Contains("No hay elementos que coincidan con el filtro de fecha.", screen);
+        screen = host.Do($"date {host.Find("fecha: ")} {DateTime.Now.AddMonths(-8):yyyy-MM-dd}");
+        Assert.Contains("Factura semestral", screen);
+        Assert.DoesNotContain("Factura vieja", screen);
+
+        EmailService.CerrarConexionesAsync().Wait();
+        var restarted = TestApp.Start(Path.GetDirectoryName(FileSystem.AppDataDirectory)!);
+        screen = restarted.Tap("botón: Ana");
+        Assert.Contains("lista: Fecha personalizada", screen);
+        Assert.Contains("fecha: ", screen);
+    }
+
+    [Fact]
+    public void VerTicketShowsTheSavedPdfAndRestaurarVistaTheList()
+    {
+        var ana = mail.Account("Ana");
+        mail.Append(ana, MailServer.Mail("Factura luz"));
+        var host = TestApp.OpenTickets(ana);
+
+        var screen = host.Tap("Ver ticket");
+        var saved = Directory.GetFiles(FileSystem.AppDataDirectory, "*_Factura luz.pdf").Single();
+        Assert.Equal(MailServer.Pdf, File.ReadAllBytes(saved));
+        Assert.Contains("[visor] file:///" + saved, screen);
+        Assert.DoesNotContain("Ver ticket", screen);
+
+        screen = host.Tap("Restaurar Vista");
+        Assert.DoesNotContain("[visor]", screen);
+        Assert.Contains("botón: Ver ticket", screen);
+    }
+
+    [Fact]
+    public void Pop3ListsTheInbox()
+    {
+        var ben = mail.Account("Ben", "POP3");
+        mail.Append(ben, MailServer.Mail("Factura agua"), MailServer.Mail("Ticket cena", pdf: false));
+
+        var screen = TestApp.OpenTickets(ben).Screen();
+
+        Assert.True(Before(screen, "Ticket cena", "Factura agua"), screen);
+        Assert.Contains("Mensaje en cuerpo de correo", screen);
+        Assert.Contains("Adjunto: Factura agua.pdf", screen);
+    }
+
+    [Theory]
+    [InlineData(true, "[visor] file:///")]
+    [InlineData(false, "[visor] Ticket cena")]
+    public void WelcomeViewerShowsTheDefaultAccountsNewestTicket(bool pdf, string shown)
+    {
+        var ana = mail.Account("Ana");
+        ana.IsDefault = true;
+        mail.Append(ana, MailServer.Mail("Factura vieja"), MailServer.Mail("Ticket cena", pdf));
+        var dir = TestApp.NewData();
+        ConfigService.SaveConfig(ana);
+
+        var screen = TestApp.Start(dir).WaitFor("[visor]");
+
+        Assert.Contains("Últimos tickets de: Ana", screen);
+        Assert.Contains(shown, screen);
+        Assert.DoesNotContain("Factura vieja", screen);
+    }
+
+    [Fact]
+    public async Task GetLastTicketThenCerrarConexiones()
+    {
+        var ana = mail.Account("Ana");
+        mail.Append(ana, MailServer.Mail("Factura vieja"), MailServer.Mail("Factura nueva"));
+        TestApp.NewData();
+
+        var last = await EmailService.GetLastTicketAsync(ana);
+        Assert.Equal("Factura nueva", last?.Subject);
+        Assert.NotNull(await EmailService.GetFullMessageAsync(last!.Uid));
+
+        await EmailService.CerrarConexionesAsync();
+        Assert.Null(await EmailService.GetFullMessageAsync(last.Uid));
+    }
+
+    [Fact]
+    public void WrongPasswordSaysTheMailsCouldNotBeLoaded()
+    {
+        var ana = mail.Account("Ana");
+        ana.Password = "otra";
+
+        var host = TestApp.OpenTickets(ana);
+
+        Assert.Contains("No se pudieron cargar los correos.", host.Screen());
+        Assert.Contains(host.Alerts, alert => alert.StartsWith("Error: No se pudieron cargar los correos."));
+    }
+
+    [Fact]
+    public void ChangingAccountListsTheNewAccountsMails()
+    {
+        var ana = mail.Account("Ana");
+        var ben = mail.Account("Ben");
+        mail.Append(ana, MailServer.Mail("Factura de Ana"));
+        mail.Append(ben, MailServer.Mail("Factura de Ben"));
+        var host = TestApp.OpenTickets(ana, ben);
+        Assert.Contains("Factura de Ana", host.Screen());
+
+        host.Tap("Bienvenida");
+        var screen = host.Tap("botón: Ben");
+
+        Assert.Contains("Factura de Ben", screen);
+        Assert.DoesNotContain("Factura de Ana", screen);
+        Assert.Contains($"user=<{ben.Email}>", mail.Log);
+    }
+}
