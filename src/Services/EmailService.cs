@@ -288,7 +288,7 @@ namespace TixView.Services
                         );
 
 
-                        // FETCH answers in UID order: newest first, as the UIDs were asked for
+                        // FETCH responde en orden de UID: del más nuevo al más viejo, como se pidieron
                         foreach (var summary in summaries.OrderByDescending(s => s.UniqueId))
                         {
                             _cacheSummariesIMAP[summary.UniqueId] = summary;
