@@ -55,7 +55,7 @@ public class AppTests
     }
 
     [Fact]
-    public void SalirAsksAndEndsTheProgramOnlyOnSi()
+    public async Task SalirAsksAndEndsTheProgramOnlyOnSi()
     {
         var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "MauiHost.dll"))
         {
@@ -73,7 +73,7 @@ public class AppTests
 
         Assert.True(program.WaitForExit(60_000));
         Assert.Equal(0, program.ExitCode);
-        Assert.Equal(2, output.Result.Split("¿Estás seguro de querer salir de la aplicación?").Length - 1);
+        Assert.Equal(2, (await output).Split("¿Estás seguro de querer salir de la aplicación?").Length - 1);
     }
 
     [Fact]

@@ -48,7 +48,7 @@ public class MailTests(MailServer mail) : IClassFixture<MailServer>
     }
 
     [Fact]
-    public void DateFilterChoicesApplyAndTheChoiceOutlivesARestart()
+    public async Task DateFilterChoicesApplyAndTheChoiceOutlivesARestart()
     {
         var ana = mail.Account("Ana");
         mail.Append(ana,
@@ -72,7 +72,7 @@ public class MailTests(MailServer mail) : IClassFixture<MailServer>
         Assert.Contains("Factura semestral", screen);
         Assert.DoesNotContain("Factura vieja", screen);
 
-        EmailService.CerrarConexionesAsync().Wait();
+        await EmailService.CerrarConexionesAsync();
         var restarted = TestApp.Start(Path.GetDirectoryName(FileSystem.AppDataDirectory)!);
         screen = restarted.Tap("botón: Ana");
         Assert.Contains("lista: Fecha personalizada", screen);
@@ -86,7 +86,8 @@ public class MailTests(MailServer mail) : IClassFixture<MailServer>
         mail.Append(ana, MailServer.Mail("Factura luz"));
         var host = TestApp.OpenTickets(ana);
 
-        var screen = host.Tap("Ver ticket");
+        host.Tap("Ver ticket");
+        var screen = host.WaitFor("[visor]");
         var saved = Directory.GetFiles(FileSystem.AppDataDirectory, "*_Factura luz.pdf").Single();
         Assert.Equal(MailServer.Pdf, File.ReadAllBytes(saved));
         Assert.Contains("[visor] file:///" + saved, screen);
