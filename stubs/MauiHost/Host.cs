@@ -30,7 +30,7 @@ public sealed class Host
 
     private Host(TextWriter output) => _output = output;
 
-    /// <summary>Starts the app with its data (preferences, data and cache folders) under dataDir.</summary>
+    /// <summary>Starts the app with its data (preferences, data and cache folders) under dataDir; Screen() then shows it.</summary>
     public static Host Start(string dataDir, TextWriter output)
     {
         var host = new Host(output);
@@ -104,27 +104,29 @@ public sealed class Host
         return _pendingAnswer.Task;
     }
 
-    /// <summary>Answers a two-button alert with the text of one of its buttons.</summary>
-    public void Answer(string button)
+    /// <summary>Answers a two-button alert with the text of one of its buttons; returns the new screen.</summary>
+    public string Answer(string button)
     {
         var answer = _pendingAnswer!;
         var accepted = button == _pendingAlert!.Accept;
         _pendingAnswer = null;
         Ui.Run(() => answer.SetResult(accepted));
-        Settle();
+        return Settle();
     }
 
-    /// <summary>Waits until the UI thread has had nothing to do for a while and no activity indicator runs on the screen.</summary>
-    public void Settle(int quietMs = 600)
+    /// <summary>Waits until the UI thread has had nothing to do for a while and no activity indicator runs on the screen; returns that screen.</summary>
+    public string Settle(int quietMs = 600)
     {
         var end = Environment.TickCount64 + 30_000;
+        string screen;
         do
         {
             do Thread.Sleep(50);
             while (Ui.Busy || Environment.TickCount64 - Ui.LastWork < quietMs);
-            Screen();
+            screen = Screen();
         }
         while (_loading && Environment.TickCount64 < end);
+        return screen;
     }
 
     /// <summary>Runs a line: tap N, type N TEXT, pick N ITEM, toggle N or date N YYYY-MM-DD; returns the new screen.</summary>
@@ -146,8 +148,7 @@ public sealed class Host
                 default: throw new ArgumentException($"'{words[0]}' no se aplica a {control.GetType().Name}");
             }
         });
-        Settle();
-        return Screen();
+        return Settle();
     }
 
     /// <summary>The number of the first control on the last screen whose text holds the given text.</summary>

@@ -15,15 +15,7 @@ while ((line = Console.ReadLine()?.Trim()) != null && line != "quit")
         continue;
     try
     {
-        if (host.AlertPending)
-        {
-            host.Answer(line);
-            Console.Write(host.Screen());
-        }
-        else
-        {
-            Console.Write(host.Do(line));
-        }
+        Console.Write(host.AlertPending ? host.Answer(line) : host.Do(line));
     }
     catch (Exception e)
     {

@@ -18,12 +18,7 @@ public static class TestApp
         return dir;
     }
 
-    public static Host Start(string dir)
-    {
-        var host = Host.Start(dir, TextWriter.Null);
-        host.Screen();
-        return host;
-    }
+    public static Host Start(string dir) => Host.Start(dir, TextWriter.Null);
 
     /// <summary>Starts the app with these accounts saved and opens the first one's tickets from the welcome page.</summary>
     public static Host OpenTickets(params EmailConfig[] accounts)
@@ -44,9 +39,10 @@ public static class TestApp
     public static string WaitFor(this Host host, string text)
     {
         var end = Environment.TickCount64 + 15_000;
-        while (!host.Screen().Contains(text) && Environment.TickCount64 < end)
-            host.Settle();
-        return host.Screen();
+        var screen = host.Screen();
+        while (!screen.Contains(text) && Environment.TickCount64 < end)
+            screen = host.Settle();
+        return screen;
     }
 
     public static int FreePort()
