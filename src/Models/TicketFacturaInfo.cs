@@ -6,6 +6,8 @@ namespace TixView.Models;
 public class TicketFacturaInfo
 {
     public MailKit.UniqueId Uid { get; set; }
+    // Solo POP3: la clave con la que EmailService guarda el mensaje ya descargado
+    public string? Pop3Uid { get; set; }
     public string Subject { get; set; } = string.Empty;
     public string From { get; set; } = string.Empty;
     public DateTime Fecha { get; set; }

@@ -236,6 +236,7 @@ namespace TixView.Services
 
                         emails.Add(new TicketFacturaInfo
                         {
+                            Pop3Uid = uid,
                             Subject = msg.Subject,
                             From = msg.From.ToString(),
                             Fecha = msg.Date.DateTime,
@@ -323,20 +324,30 @@ namespace TixView.Services
             }
         }
 
-        public static async Task<string?> DescargarPdfAdjuntoAsync(MailKit.UniqueId uid)
+        public static async Task<string?> DescargarPdfAdjuntoAsync(MailKit.UniqueId uid, string? pop3Uid = null)
         {
             try
             {
-                // Usa SIEMPRE el cliente IMAP compartido
-                if (_imapClient == null || !_imapClient.IsConnected)
-                    return null;
+                MimeMessage? message;
+                if (pop3Uid != null)
+                {
+                    // POP3: el mensaje completo ya está en la cache de GetEmailsPageAsync
+                    if (!_cacheMensajesPop3.TryGetValue(pop3Uid, out message))
+                        return null;
+                }
+                else
+                {
+                    // IMAP: usa el cliente IMAP compartido
+                    if (_imapClient == null || !_imapClient.IsConnected)
+                        return null;
 
-                var inbox = _imapClient.Inbox;
+                    var inbox = _imapClient.Inbox;
 
-                if (!inbox.IsOpen)
-                    await inbox.OpenAsync(FolderAccess.ReadOnly);
+                    if (!inbox.IsOpen)
+                        await inbox.OpenAsync(FolderAccess.ReadOnly);
 
-                var message = await inbox.GetMessageAsync(uid);
+                    message = await inbox.GetMessageAsync(uid);
+                }
                 var pdf = message.Attachments
                                  .OfType<MimePart>()
                                  .FirstOrDefault(a => a.FileName?.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) == true);

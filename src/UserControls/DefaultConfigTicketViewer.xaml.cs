@@ -84,7 +84,7 @@ public partial class DefaultConfigTicketViewer : ContentView
                         if (ticket.PdfInfo?.StartsWith("Adjunto:", StringComparison.OrdinalIgnoreCase) == true)
                         {
                             // intentar descargar el adjunto PDF
-                            var pdfPath = await EmailService.DescargarPdfAdjuntoAsync(ticket.Uid);
+                            var pdfPath = await EmailService.DescargarPdfAdjuntoAsync(ticket.Uid, ticket.Pop3Uid);
                             if (!string.IsNullOrEmpty(pdfPath))
                             {
                                 ticket.PdfUrl = pdfPath; // <- ruta local

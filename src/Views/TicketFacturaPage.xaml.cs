@@ -52,10 +52,13 @@ namespace TixView.Views
             {
                 RestauraVista();
                 // A different account from the one this page last used means the cached pages
-                // belong to another mailbox. EmailService also closes the other account's
-                // connection before it serves this one.
+                // belong to another mailbox, so the page starts again from the first one.
+                // EmailService also closes the other account's connection before it serves this one.
                 if (_configSeleccionada.Name != AppStateService.EmailSettings.Name)
+                {
                     TixView.Services.EmailService.ResetCache();
+                    _currentPage = 0;
+                }
                 _configSeleccionada = AppStateService.EmailSettings;
                 // The template is rebuilt in code so that each item's VerPdfClicked is wired to
                 // this page instance.

@@ -63,7 +63,7 @@ public sealed class Host
         var alertManager = typeof(Window).GetProperty("AlertManager", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window)!;
         alertManager.GetType().GetMethod("Subscribe")!.Invoke(alertManager, null);
 
-        Shell.Handler = new HostViewHandler();
+        Shell.Handler = new HostViewHandler(context);
         Shell.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(Shell.CurrentState))
@@ -87,7 +87,7 @@ public sealed class Host
         _shown = page;
         if (page == null)
             return;
-        page.Handler ??= new HostViewHandler();
+        page.Handler ??= new HostViewHandler(Window.Handler!.MauiContext!);
         page.SendAppearing();
     }
 

@@ -181,9 +181,11 @@ public sealed class HostElementHandler() : ElementHandler<IElement, object>(new 
     protected override object CreatePlatformElement() => new();
 }
 
-/// <summary>The handler each shown page gets, so that it can raise alerts.</summary>
-public sealed class HostViewHandler() : ViewHandler<IView, object>(new PropertyMapper<IView>())
+/// <summary>The handler the Shell and each shown page get, with the window's MauiContext, so that they can raise alerts.</summary>
+public sealed class HostViewHandler : ViewHandler<IView, object>
 {
+    public HostViewHandler(IMauiContext context) : base(new PropertyMapper<IView>()) => SetMauiContext(context);
+
     protected override object CreatePlatformView() => new();
 }
 

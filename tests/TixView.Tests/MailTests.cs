@@ -79,10 +79,12 @@ public class MailTests(MailServer mail) : IClassFixture<MailServer>
         Assert.Contains("fecha: ", screen);
     }
 
-    [Fact]
-    public void VerTicketShowsTheSavedPdfAndRestaurarVistaTheList()
+    [Theory]
+    [InlineData("IMAP")]
+    [InlineData("POP3")]
+    public void VerTicketShowsTheSavedPdfAndRestaurarVistaTheList(string protocol)
     {
-        var ana = mail.Account("Ana");
+        var ana = mail.Account("Ana", protocol);
         mail.Append(ana, MailServer.Mail("Factura luz"));
         var host = TestApp.OpenTickets(ana);
 
@@ -157,20 +159,21 @@ public class MailTests(MailServer mail) : IClassFixture<MailServer>
     }
 
     [Fact]
-    public void ChangingAccountListsTheNewAccountsMails()
+    public void ChangingAccountListsTheNewAccountsMailsFromTheFirstPage()
     {
         var ana = mail.Account("Ana");
         var ben = mail.Account("Ben");
-        mail.Append(ana, MailServer.Mail("Factura de Ana"));
+        mail.Append(ana, Enumerable.Range(1, 11).Select(n => MailServer.Mail($"Factura de Ana {n:00}")).ToArray());
         mail.Append(ben, MailServer.Mail("Factura de Ben"));
         var host = TestApp.OpenTickets(ana, ben);
-        Assert.Contains("Factura de Ana", host.Screen());
+        Assert.Contains("Factura de Ana 01", host.Tap("Siguiente"));
 
         host.Tap("Bienvenida");
         var screen = host.Tap("botón: Ben");
 
         Assert.Contains("Factura de Ben", screen);
         Assert.DoesNotContain("Factura de Ana", screen);
+        Assert.Empty(host.Alerts);
         Assert.Contains($"user=<{ben.Email}>", mail.Log);
     }
 }
