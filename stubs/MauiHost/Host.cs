@@ -57,9 +57,7 @@ public sealed class Host
         var context = new MauiContext(new HostServices(mauiApp.Services, ShowAlert));
         var app = mauiApp.Services.GetRequiredService<IApplication>();
         Window = (Window)app.CreateWindow(new ActivationState(context));
-        var handler = new HostElementHandler();
-        handler.SetMauiContext(context);
-        Window.Handler = handler;
+        Window.Handler = new HostElementHandler(context);
         var alertManager = typeof(Window).GetProperty("AlertManager", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window)!;
         alertManager.GetType().GetMethod("Subscribe")!.Invoke(alertManager, null);
 

@@ -176,8 +176,10 @@ public sealed class DesktopDeviceInfo : IDeviceInfo
 }
 
 /// <summary>The handler a platform puts on the Window: it only carries the MauiContext.</summary>
-public sealed class HostElementHandler() : ElementHandler<IElement, object>(new PropertyMapper<IElement>())
+public sealed class HostElementHandler : ElementHandler<IElement, object>
 {
+    public HostElementHandler(IMauiContext context) : base(new PropertyMapper<IElement>()) => SetMauiContext(context);
+
     protected override object CreatePlatformElement() => new();
 }
 
