@@ -49,8 +49,9 @@ namespace TixView.Services
                     sslPolicyErrors == SslPolicyErrors.RemoteCertificateNameMismatch)
                     return true;
 
-                // Si no puede comprobar estado de revocación → sí aceptamos
-                if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+                // Si no puede comprobar estado de revocación → sí aceptamos, si el nombre coincide o la cuenta lo permite
+                if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0 &&
+                    (config.CertificateNameNotMatch || (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0))
                 {
                     if (chain?.ChainStatus != null && chain.ChainStatus.Length > 0)
                     {
@@ -72,6 +73,7 @@ namespace TixView.Services
             if (_imapClient != null && _imapClient.IsConnected)
                 return _imapClient;
 
+            _imapClient?.Dispose();
             _imapClient = new ImapClient();
             _imapClient.ServerCertificateValidationCallback = BuildCertValidator(config);
 
@@ -99,6 +101,7 @@ namespace TixView.Services
             if (_pop3Client != null && _pop3Client.IsConnected)
                 return _pop3Client;
 
+            _pop3Client?.Dispose();
             _pop3Client = new Pop3Client();
             _pop3Client.ServerCertificateValidationCallback = BuildCertValidator(config);
 
@@ -207,7 +210,7 @@ namespace TixView.Services
                     var totalCount = uids.Count;
                     if (totalCount == 0) return emails;
 
-                    if (_pop3Uids.Count == 0 || _pop3Uids.Count != totalCount)
+                    if (!_pop3Uids.SequenceEqual(uids))
                     {
                         _pop3Uids = uids.ToList();
                         _pop3Count = totalCount;
@@ -242,7 +245,7 @@ namespace TixView.Services
                             Fecha = msg.Date.DateTime,
                             PdfInfo = pdfInfo,
                             Body = msg.TextBody, // texto plano
-                            HtmlBody = msg.HtmlBody ?? $"<pre>{msg.TextBody}</pre>" // para WebView
+                            HtmlBody = msg.HtmlBody ?? $"<pre>{System.Net.WebUtility.HtmlEncode(msg.TextBody)}</pre>" // para WebView
                         });
                     }
 
@@ -337,16 +340,24 @@ namespace TixView.Services
                 }
                 else
                 {
-                    // IMAP: usa el cliente IMAP compartido
+                    // IMAP: usa el cliente IMAP compartido, un comando cada vez
                     if (_imapClient == null || !_imapClient.IsConnected)
                         return null;
 
                     var inbox = _imapClient.Inbox;
 
-                    if (!inbox.IsOpen)
-                        await inbox.OpenAsync(FolderAccess.ReadOnly);
+                    await _imapCmdLock.WaitAsync();
+                    try
+                    {
+                        if (!inbox.IsOpen)
+                            await inbox.OpenAsync(FolderAccess.ReadOnly);
 
-                    message = await inbox.GetMessageAsync(uid);
+                        message = await inbox.GetMessageAsync(uid);
+                    }
+                    finally
+                    {
+                        _imapCmdLock.Release();
+                    }
                 }
                 var pdf = message.Attachments
                                  .OfType<MimePart>()
@@ -379,10 +390,18 @@ namespace TixView.Services
                 return null;
 
             var inbox = _imapClient.Inbox;
-            if (!inbox.IsOpen)
-                await inbox.OpenAsync(FolderAccess.ReadOnly);
+            await _imapCmdLock.WaitAsync();
+            try
+            {
+                if (!inbox.IsOpen)
+                    await inbox.OpenAsync(FolderAccess.ReadOnly);
 
-            return await inbox.GetMessageAsync(uid);
+                return await inbox.GetMessageAsync(uid);
+            }
+            finally
+            {
+                _imapCmdLock.Release();
+            }
         }
     }
 }

@@ -91,11 +91,13 @@ public partial class DefaultConfigTicketViewer : ContentView
                             }
                         }
                     }
+                }
 
+                // PdfUrl can still be empty when PdfInfo is not an "Adjunto:" entry or the
+                // download returned nothing; the HTML body below is then shown instead.
+                if (!string.IsNullOrWhiteSpace(ticket.PdfUrl))
+                {
                     string pdfFile;
-                    // PdfUrl can still be null when PdfInfo is not an "Adjunto:" entry or the
-                    // download returned nothing; the null then throws and ends in the catch
-                    // message.
                     if (ticket.PdfUrl.StartsWith("http"))
                     {
                         using var httpClient = new HttpClient();
@@ -185,9 +187,7 @@ public partial class DefaultConfigTicketViewer : ContentView
         try
         {
             var defaultConfig = ConfigService.DefaultConfig;
-            // With multiVisor true a null config is not stopped here, and reading its Name then
-            // throws into the catch below.
-            if (defaultConfig == null && !multiVisor)
+            if (defaultConfig == null)
             {
                 lblStatus.Text = "No hay configuración predeterminada definida.";
                 lblStatus.IsVisible = true;

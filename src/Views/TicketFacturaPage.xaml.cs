@@ -115,11 +115,13 @@ namespace TixView.Views
                 emailList.IsVisible = false;
                 await loadingOverlay.FadeTo(1, 250);
                 var correosPaginados = await EmailService.GetEmailsPageAsync(_configSeleccionada,_currentPage);
-                // A null or empty result is reported as an error. It also leaves no way forward,
-                // because both navigation buttons end up disabled.
+                // An empty mailbox, or a page past the last mail, shows the empty-list message.
+                // Next ends up disabled, so only Anterior leads on from here.
                 if (correosPaginados == null || !correosPaginados.Any())
                 {  
-                    await DisplayAlert("Error", "Hubo un error al cargar los correos.", "Aceptar");
+                    lblMessage.Text = "No hay tickets ni facturas disponibles.";
+                    lblMessage.IsVisible = true;
+                    _todosLosItems.Clear();
                     emailList.ItemsSource = null;
                     ActualizarBotonesNavegacion(0);
                     return;
@@ -140,6 +142,7 @@ namespace TixView.Views
                 {
                     lblMessage.Text = "No hay tickets ni facturas disponibles.";
                     lblMessage.IsVisible = true;
+                    _todosLosItems = correos;
                     emailList.ItemsSource = null;
                 }
                 else

@@ -46,11 +46,13 @@ public sealed class MailServer : IDisposable
 
     public static readonly byte[] Pdf = "%PDF-1.4\n%ticket\n%%EOF\n"u8.ToArray();
 
-    public static MimeMessage Mail(string subject, bool pdf = true, string from = "tienda@comercio.es", DateTimeOffset? date = null)
+    /// <summary>An HTML mail, with its PDF as an attachment, or shown inline as some mail programs send it.</summary>
+    public static MimeMessage Mail(string subject, bool pdf = true, string from = "tienda@comercio.es", DateTimeOffset? date = null, bool inline = false)
     {
         var body = new BodyBuilder { HtmlBody = $"<p>{subject}</p>" };
         if (pdf)
-            body.Attachments.Add($"{subject}.pdf", Pdf, new ContentType("application", "pdf"));
+            body.Attachments.Add($"{subject}.pdf", Pdf, new ContentType("application", "pdf"))
+                .ContentDisposition.Disposition = inline ? ContentDisposition.Inline : ContentDisposition.Attachment;
         var mail = new MimeMessage { Subject = subject, Date = date ?? DateTimeOffset.Now, Body = body.ToMessageBody() };
         mail.From.Add(MailboxAddress.Parse(from));
         mail.To.Add(MailboxAddress.Parse("yo@correo.es"));

@@ -114,13 +114,14 @@ public class MailTests(MailServer mail) : IClassFixture<MailServer>
     }
 
     [Theory]
-    [InlineData(true, "[visor] file:///")]
-    [InlineData(false, "[visor] Ticket cena")]
-    public void WelcomeViewerShowsTheDefaultAccountsNewestTicket(bool pdf, string shown)
+    [InlineData(true, false, "[visor] file:///")]
+    [InlineData(false, false, "[visor] Ticket cena")]
+    [InlineData(true, true, "[visor] Ticket cena")]
+    public void WelcomeViewerShowsTheDefaultAccountsNewestTicket(bool pdf, bool inline, string shown)
     {
         var ana = mail.Account("Ana");
         ana.IsDefault = true;
-        mail.Append(ana, MailServer.Mail("Factura vieja"), MailServer.Mail("Ticket cena", pdf));
+        mail.Append(ana, MailServer.Mail("Factura vieja"), MailServer.Mail("Ticket cena", pdf, inline: inline));
         var dir = TestApp.NewData();
         ConfigService.SaveConfig(ana);
 
@@ -141,6 +142,15 @@ public class MailTests(MailServer mail) : IClassFixture<MailServer>
         var last = await EmailService.GetLastTicketAsync(ana);
         Assert.Equal("Factura nueva", last?.Subject);
         Assert.NotNull(await EmailService.GetFullMessageAsync(last!.Uid));
+
+        // A PDF or a whole mail asked for while a page is being fetched waits for that page.
+        EmailService.ResetCache();
+        var page = EmailService.GetEmailsPageAsync(ana, 0);
+        var pdf = EmailService.DescargarPdfAdjuntoAsync(last.Uid);
+        var full = EmailService.GetFullMessageAsync(last.Uid);
+        Assert.Equal(2, (await page).Count);
+        Assert.NotNull(await pdf);
+        Assert.Equal("Factura nueva", (await full)?.Subject);
 
         await EmailService.CerrarConexionesAsync();
         Assert.Null(await EmailService.GetFullMessageAsync(last.Uid));
