@@ -340,24 +340,10 @@ namespace TixView.Services
                 }
                 else
                 {
-                    // IMAP: usa el cliente IMAP compartido, un comando cada vez
-                    if (_imapClient == null || !_imapClient.IsConnected)
+                    // IMAP: el mensaje completo del cliente IMAP compartido
+                    message = await GetFullMessageAsync(uid);
+                    if (message == null)
                         return null;
-
-                    var inbox = _imapClient.Inbox;
-
-                    await _imapCmdLock.WaitAsync();
-                    try
-                    {
-                        if (!inbox.IsOpen)
-                            await inbox.OpenAsync(FolderAccess.ReadOnly);
-
-                        message = await inbox.GetMessageAsync(uid);
-                    }
-                    finally
-                    {
-                        _imapCmdLock.Release();
-                    }
                 }
                 var pdf = message.Attachments
                                  .OfType<MimePart>()
