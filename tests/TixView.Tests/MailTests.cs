@@ -132,6 +132,9 @@ public class MailTests(MailServer mail) : IClassFixture<MailServer>
         Assert.DoesNotContain("Factura vieja", screen);
     }
 
+    private static Task<T> OwnThread<T>(Func<Task<T>> call)
+        => Task.Factory.StartNew(call, TaskCreationOptions.LongRunning).Unwrap();
+
     [Fact]
     public async Task GetLastTicketThenCerrarConexiones()
     {
@@ -143,14 +146,18 @@ public class MailTests(MailServer mail) : IClassFixture<MailServer>
         Assert.Equal("Factura nueva", last?.Subject);
         Assert.NotNull(await EmailService.GetFullMessageAsync(last!.Uid));
 
-        // A PDF or a whole mail asked for while a page is being fetched waits for that page.
-        EmailService.ResetCache();
-        var page = EmailService.GetEmailsPageAsync(ana, 0);
-        var pdf = EmailService.DescargarPdfAdjuntoAsync(last.Uid);
-        var full = EmailService.GetFullMessageAsync(last.Uid);
-        Assert.Equal(2, (await page).Count);
-        Assert.NotNull(await pdf);
-        Assert.Equal("Factura nueva", (await full)?.Subject);
+        // A PDF or a whole mail asked for from another thread while a page is being fetched
+        // waits for that page; the calls race, so they are made a few times.
+        for (var i = 0; i < 10; i++)
+        {
+            EmailService.ResetCache();
+            var page = OwnThread(() => EmailService.GetEmailsPageAsync(ana, 0));
+            var pdf = OwnThread(() => EmailService.DescargarPdfAdjuntoAsync(last.Uid));
+            var full = OwnThread(() => EmailService.GetFullMessageAsync(last.Uid));
+            Assert.Equal(2, (await page).Count);
+            Assert.NotNull(await pdf);
+            Assert.Equal("Factura nueva", (await full)?.Subject);
+        }
 
         await EmailService.CerrarConexionesAsync();
         Assert.Null(await EmailService.GetFullMessageAsync(last.Uid));
