@@ -20,7 +20,7 @@ namespace TixView
 
             _pdfService.CleanOldImages();
 
-            MainPage = new AppShell(); ;  ;
+            MainPage = new AppShell();
         }
     }
 }
