@@ -12,7 +12,7 @@ namespace TixView.Services
 {
     public class EmailService
     {
-        private static List<MailKit.UniqueId> _todosLosUIDs = new();
+        private static List<UniqueId> _todosLosUIDs = new();
 
         // -----------------------------
         // Clientes compartidos y caches
@@ -23,8 +23,8 @@ namespace TixView.Services
         private static string? _cuentaActual;
 
         // Caches
-        private static readonly ConcurrentDictionary<MailKit.UniqueId, IMessageSummary> _cacheSummariesIMAP
-            = new ConcurrentDictionary<MailKit.UniqueId, IMessageSummary>();
+        private static readonly ConcurrentDictionary<UniqueId, IMessageSummary> _cacheSummariesIMAP
+            = new ConcurrentDictionary<UniqueId, IMessageSummary>();
 
         private static List<string> _pop3Uids = new();
         private static readonly Dictionary<string, MimeMessage> _cacheMensajesPop3
@@ -327,7 +327,7 @@ namespace TixView.Services
             }
         }
 
-        public static async Task<string?> DescargarPdfAdjuntoAsync(MailKit.UniqueId uid, string? pop3Uid = null)
+        public static async Task<string?> DescargarPdfAdjuntoAsync(UniqueId uid, string? pop3Uid = null)
         {
             try
             {
@@ -370,7 +370,7 @@ namespace TixView.Services
         }
 
         // Obtener mensaje completo (para WebView)
-        public static async Task<MimeMessage?> GetFullMessageAsync(MailKit.UniqueId uid)
+        public static async Task<MimeMessage?> GetFullMessageAsync(UniqueId uid)
         {
             if (_imapClient == null || !_imapClient.IsConnected)
                 return null;

@@ -50,7 +50,7 @@ namespace TixView.UserControls
         }
         public async void OnVerPdfClicked(object sender, EventArgs e)
         {
-            if (this.BindingContext is TixView.Models.TicketFacturaInfo model
+            if (this.BindingContext is TicketFacturaInfo model
                 && !string.IsNullOrWhiteSpace(model.PdfUrl))
             {
                 try
@@ -64,7 +64,7 @@ namespace TixView.UserControls
                     {
                         // Si es una ruta local, crear la URL correspondiente al servidor
                         string host = "localhost";
-                        string fileName = System.IO.Path.GetFileName(url);
+                        string fileName = Path.GetFileName(url);
                         string newUrl = $"http://{host}:8080/{Uri.EscapeDataString(fileName)}";
                     }
                 }
@@ -76,11 +76,11 @@ namespace TixView.UserControls
             }
             // Raised even when PdfUrl is empty or the try block failed, and the item is null when
             // the binding context is not a TicketFacturaInfo.
-            VerPdfClicked?.Invoke(this, this.BindingContext as TixView.Models.TicketFacturaInfo);
+            VerPdfClicked?.Invoke(this, this.BindingContext as TicketFacturaInfo);
         }
         private async void OnAbrirPdfExternamenteClicked(object sender, EventArgs e)
         {
-            if (this.BindingContext is TixView.Models.TicketFacturaInfo model
+            if (this.BindingContext is TicketFacturaInfo model
                 && !string.IsNullOrWhiteSpace(model.PdfUrl))
             {
                 try
@@ -105,9 +105,9 @@ namespace TixView.UserControls
                     }
 
                     // Usa Launcher para abrir el PDF con la app por defecto
-                    await Microsoft.Maui.ApplicationModel.Launcher.OpenAsync(new Microsoft.Maui.ApplicationModel.OpenFileRequest
+                    await Launcher.OpenAsync(new OpenFileRequest
                     {
-                        File = new Microsoft.Maui.Storage.ReadOnlyFile(url)
+                        File = new ReadOnlyFile(url)
                     });
                 }
                 catch (Exception ex)

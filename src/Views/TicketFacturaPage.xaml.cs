@@ -56,7 +56,7 @@ namespace TixView.Views
                 // EmailService also closes the other account's connection before it serves this one.
                 if (_configSeleccionada.Name != AppStateService.EmailSettings.Name)
                 {
-                    TixView.Services.EmailService.ResetCache();
+                    EmailService.ResetCache();
                     _currentPage = 0;
                 }
                 _configSeleccionada = AppStateService.EmailSettings;
@@ -69,7 +69,7 @@ namespace TixView.Views
                     return ticketView;
                 });
                 await CargarPaginaAsync();
-                var savedFilter = TixView.Services.AppStateService.DateFilterSelected;
+                var savedFilter = AppStateService.DateFilterSelected;
                 // Setting SelectedItem below raises OnDateFilterChanged, which re-applies the
                 // filter to the page just loaded. The branches that follow then set the same date
                 // again.
@@ -156,10 +156,10 @@ namespace TixView.Views
             }
             catch (Exception ex)
             {
-                lblMessage.Text = $"No se pudieron cargar los correos.";
+                lblMessage.Text = "No se pudieron cargar los correos.";
                 lblMessage.IsVisible = true;
                 emailList.ItemsSource = null;
-                await DisplayAlert("Error", $"No se pudieron cargar los correos." + Environment.NewLine + ex.Message, "OK");
+                await DisplayAlert("Error", "No se pudieron cargar los correos." + Environment.NewLine + ex.Message, "OK");
                 ActualizarBotonesNavegacion(0);
             }
             finally
@@ -307,7 +307,7 @@ namespace TixView.Views
             // The chosen label text itself is stored, and OnAppearing compares it against the same
             // literals. Renaming a Picker item therefore also means changing both sets of
             // comparisons.
-            TixView.Services.AppStateService.DateFilterSelected = selectedOption;
+            AppStateService.DateFilterSelected = selectedOption;
             // Aplicar filtro
             AplicarFiltroActual();
         }
