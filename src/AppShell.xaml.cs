@@ -93,8 +93,7 @@ namespace TixView
 
         private async void OnLogoutButtonClicked(object sender, EventArgs e)
         {
-            // En Shell, no existe logout por defecto. Aquí puedes:
-            // 1. Mostrar un diálogo de confirmación
+            // En Shell, no existe logout por defecto: se pide confirmación antes de salir
             bool answer = await DisplayAlert("Saliendo de TixView", "¿Estás seguro de querer salir de la aplicación?", "Sí", "No");
             if (answer)
             {
