@@ -65,13 +65,8 @@ namespace TixView.Views
                 SubjectFilter = entrySubjectFilter.Text ?? string.Empty,
                 IsDefault = switchDefault.IsToggled
             };
-            var eraPredeterminada = ConfigService.DefaultConfig?.Name == name;
-
+            // SaveConfig deja una sola cuenta predeterminada: quita la marca a las demás
             ConfigService.SaveConfig(config);
-            if (config.IsDefault)
-                ConfigService.SetDefaultConfig(name);
-            else if (eraPredeterminada)
-                ConfigService.ClearDefaultConfig();
 
             AppStateService.EmailSettings = config;
             (Shell.Current as AppShell)?.ActualizarSeccionConfiguraciones();
